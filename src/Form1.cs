@@ -555,7 +555,18 @@ namespace program
 
         private void Form1_Load(object sender, EventArgs e)
         {
-
+            // Mono's SerialPort never raises DataReceived, so under Mono a timer on the form's
+            // thread hands each waiting 4-byte block to Port_DataReceived instead.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer(components);
+                poll.Interval = 5;
+                poll.Tick += delegate
+                {
+                    while (Port.IsOpen && Port.BytesToRead >= 4) Port_DataReceived(Port, null);
+                };
+                poll.Start();
+            }
         }
     }
 }
