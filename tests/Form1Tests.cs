@@ -62,7 +62,7 @@ namespace program
             var comBox = (ComboBox)Find("comBox");
             Raise(comBox, "OnDropDown");
             comBox.SelectedItem = "COM3";
-            ((Button)Find("connectButton")).PerformClick();
+            Click("connectButton");
         }
 
         void Click(string name) => ((Button)Find(name)).PerformClick();
