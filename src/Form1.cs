@@ -88,12 +88,12 @@ namespace program
 
         /// <summary>
         /// Rebuilds the list each time it opens by trying to open COM2 to COM11. A port that
-        /// throws, because it is absent or busy, is left out. An open connection is closed first so
-        /// its own port can be probed too.
+        /// throws, because it is absent or busy, is left out. An open connection is ended first, as
+        /// Disconnect does, so its own port can be probed too.
         /// </summary>
         void comBox_DropDown(object sender, EventArgs e)
         {
-            if (Port.IsOpen) Port.Close();
+            if (Port.IsOpen) connectButton_Click(sender, e);
             comBox.Items.Clear();
             for (int i = 1; i < 11; i++)
             {

@@ -95,7 +95,9 @@ namespace program
             Click("connectButton");
             Assert.False(Find("chan1en").Enabled || Find("div4sel").Enabled || Find("sendButton").Enabled);
             Connect();
-            Click("connectButton");
+            Raise(Find("comBox"), "OnDropDown");
+            Assert.Equal("Connect", Find("connectButton").Text);
+            Assert.False(Find("sendButton").Enabled);
 
             Assert.Equal(2, File.ReadAllLines("logfile.txt").Count(line => line.StartsWith("CITAC v1.1 log ")));
         }
