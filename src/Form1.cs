@@ -155,13 +155,13 @@ namespace program
 
             double convert;
 
-            // Offsets 0 to 2 are tried. A frame is accepted only when another header follows 4
+            // Offsets 0 to 3 are tried. A frame is accepted only when another header follows 4
             // bytes after it, so a reading is handled only once the start of the next frame has
-            // arrived.
-            for (; shift_counter < 3; shift_counter++)
+            // arrived. At offset 3 the byte after that header has not arrived yet.
+            for (; shift_counter < 4; shift_counter++)
             {
                 if ((shift[shift_counter] >= 192 && shift[shift_counter] <= 196) && shift[shift_counter + 1] <= 15 &&    // kontrola prijmutych dat CITAC
-                    (shift[shift_counter + 4] >= 192 && shift[shift_counter + 4] <= 196) && shift[shift_counter + 5] <= 15)
+                    (shift[shift_counter + 4] >= 192 && shift[shift_counter + 4] <= 196) && (shift_counter == 3 || shift[shift_counter + 5] <= 15))
                 {
 
                     switch (shift[shift_counter])

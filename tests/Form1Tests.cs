@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -155,8 +156,12 @@ namespace program
         public void FrameRules()
         {
             Connect();
-            Find("SendBox").Text = "ZH";
+            Find("SendBox").Text = "ZZH";
             Click("sendButton");
+            // The first byte is taken here, so each frame starts at offset 3 of the form's blocks.
+            var port = (SerialPort)typeof(Form1).GetField("Port", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            while (port.BytesToRead == 0) Thread.Sleep(1);
+            port.ReadByte();
             Assert.True(PumpUntil(() => Received.Count > 0));
             Assert.Equal(new[] { "Channel 1 report" }, Received.Cast<string>());
 
