@@ -128,7 +128,7 @@ namespace program
         /// </summary>
         private void Port_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
-            Port.Read(buffer, 0, 4);            // citanie 4 bytovych blokov
+            for (int count = 0; count < 4; ) count += Port.Read(buffer, count, 4 - count);    // citanie 4 bytovych blokov
             this.Invoke(new EventHandler(Display)); // spracovanie v vlakne formulara
         }
 
@@ -136,10 +136,12 @@ namespace program
         /// <summary>
         /// Keeps the last 8 received bytes: the previous block in shift[0..3] and the newest in
         /// shift[4..7]. A device frame is 4 bytes: a header from 192 to 196, a byte no higher than
-        /// 15, then two more bytes.
+        /// 15, then two more bytes. A block that was still waiting when the port closed is dropped,
+        /// as the log is closed with it.
         /// </summary>
         private void Display(object sender, EventArgs e)       // spracovanie retazca policok
         {
+            if (!Port.IsOpen) return;
             // Drop the older block and move the newer one down before the fresh 4 bytes are
             // appended.
             shift[0] = shift[4];
