@@ -29,7 +29,7 @@ namespace program
         /// </summary>
         private void connectButton_Click(object sender, EventArgs e)
         {
-            if ((string)comBox.SelectedItem != null) //ak bol vybraty port 
+            if (comBox.SelectedItem != null) //ak bol vybraty port 
             {
                 if (connectButton.Text == "Connect")
                 {
