@@ -128,7 +128,7 @@ namespace program
         /// </summary>
         private void Port_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
-            for (int count = 0; count < 4; ) count += Port.Read(buffer, count, 4 - count);    // citanie 4 bytovych blokov
+            for (int count = 0; count < buffer.Length; ) count += Port.Read(buffer, count, buffer.Length - count);    // citanie 4 bytovych blokov
             this.Invoke(new EventHandler(Display)); // spracovanie v vlakne formulara
         }
 
@@ -565,7 +565,7 @@ namespace program
                 poll.Interval = 5;
                 poll.Tick += delegate
                 {
-                    while (Port.IsOpen && Port.BytesToRead >= 4) Port_DataReceived(Port, null);
+                    while (Port.IsOpen && Port.BytesToRead >= buffer.Length) Port_DataReceived(Port, null);
                 };
                 poll.Start();
             }
