@@ -155,7 +155,7 @@ namespace program
 
             int shift_counter = 0;
 
-            double convert;
+            double frequency;
 
             // Offsets 0 to 3 are tried. A frame is accepted only when another header follows 4
             // bytes after it, so a reading is handled only once the start of the next frame has
@@ -173,9 +173,9 @@ namespace program
                             // 100000000 divided by that count, rounded to 3 decimals. Example:
                             // bytes 0, 3, 232 give 768 + 232 = 1000, so 100000 Hz. The largest
                             // count, 15, 255, 255 = 1048575, gives 95.367 Hz.
-                            convert = Math.Round(((100000000.0) / (((shift[1 + shift_counter] * 65536.0) + (shift[2 + shift_counter] * 256.0) + shift[3 + shift_counter]))), 3);
-                            log.WriteLine(System.DateTime.Now + " Channel 1: " + Convert.ToString(convert) + " Hz");
-                            chan1.Text = "Channel1: " + Convert.ToString(convert) + "Hz";
+                            frequency = Math.Round(((100000000.0) / (((shift[1 + shift_counter] * 65536.0) + (shift[2 + shift_counter] * 256.0) + shift[3 + shift_counter]))), 3);
+                            log.WriteLine(System.DateTime.Now + " Channel 1: " + Convert.ToString(frequency) + " Hz");
+                            chan1.Text = "Channel1: " + Convert.ToString(frequency) + "Hz";
                             // interval1 holds the ticks since channel 1 started or last reported.
                             // It is reset here so the next label shows the gap between two
                             // readings.
@@ -184,25 +184,25 @@ namespace program
                             break;
 
                         case 193:       //  nacitavanie hodnot CH 2
-                            convert = Math.Round(((100000000.0) / (((shift[1 + shift_counter] * 65536.0) + (shift[2 + shift_counter] * 256.0) + shift[3 + shift_counter]))), 3);
-                            log.WriteLine(System.DateTime.Now + " Channel 2: " + Convert.ToString(convert) + " Hz");
-                            chan2.Text = "Channel2: " + Convert.ToString(convert) + "Hz";
+                            frequency = Math.Round(((100000000.0) / (((shift[1 + shift_counter] * 65536.0) + (shift[2 + shift_counter] * 256.0) + shift[3 + shift_counter]))), 3);
+                            log.WriteLine(System.DateTime.Now + " Channel 2: " + Convert.ToString(frequency) + " Hz");
+                            chan2.Text = "Channel2: " + Convert.ToString(frequency) + "Hz";
                             time2.Text = "Interval: " + Convert.ToString(interval2) + "ms";
                             interval2 = 0;
                             break;
 
                         case 194:       //  nacitavanie hodnot CH 3
-                            convert = Math.Round(((100000000.0) / (((shift[1 + shift_counter] * 65536.0) + (shift[2 + shift_counter] * 256.0) + shift[3 + shift_counter]))), 3);
-                            log.WriteLine(System.DateTime.Now + " Channel 3: " + Convert.ToString(convert) + " Hz");
-                            chan3.Text = "Channel3: " + Convert.ToString(convert) + "Hz";
+                            frequency = Math.Round(((100000000.0) / (((shift[1 + shift_counter] * 65536.0) + (shift[2 + shift_counter] * 256.0) + shift[3 + shift_counter]))), 3);
+                            log.WriteLine(System.DateTime.Now + " Channel 3: " + Convert.ToString(frequency) + " Hz");
+                            chan3.Text = "Channel3: " + Convert.ToString(frequency) + "Hz";
                             time3.Text = "Interval: " + Convert.ToString(interval3) + "ms";
                             interval3 = 0;
                             break;
 
                         case 195:       //  nacitavanie hodnot CH 4
-                            convert = Math.Round(((100000000.0) / (((shift[1 + shift_counter] * 65536.0) + (shift[2 + shift_counter] * 256.0) + shift[3 + shift_counter]))), 3);
-                            log.WriteLine(System.DateTime.Now + " Channel 4: " + Convert.ToString(convert) + " Hz");
-                            chan4.Text = "Channel4: " + Convert.ToString(convert) + "Hz";
+                            frequency = Math.Round(((100000000.0) / (((shift[1 + shift_counter] * 65536.0) + (shift[2 + shift_counter] * 256.0) + shift[3 + shift_counter]))), 3);
+                            log.WriteLine(System.DateTime.Now + " Channel 4: " + Convert.ToString(frequency) + " Hz");
+                            chan4.Text = "Channel4: " + Convert.ToString(frequency) + "Hz";
                             time4.Text = "Interval: " + Convert.ToString(interval4) + "ms";
                             interval4 = 0;
                             break;
